@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BelvaNo;
 using BepInEx;
 using BepInEx.Bootstrap;
+using HarmonyLib;
+using Mirror;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -41,6 +46,7 @@ public abstract class World
     {
         Host.Load();
         GameScene.Build();
+        Engine.Frame();
         GameScene.StartHost();
         GameScene.OpenShop();
         Ada = GameScene.Join("Ada", Vector3.zero, local: true);
@@ -49,6 +55,34 @@ public abstract class World
         Engine.Frame();
     }
 
-    protected static Megaphone Buy(Player p) =>
-        (Megaphone)GameScene.Shop.Buy(p, GameScene.Shop.listings.First(i => i.name == "Shop_Walkie"));
+    protected static Megaphone Buy(Player p, string item = "Shop_Walkie") =>
+        (Megaphone)GameScene.Shop.Buy(p, GameScene.Shop.listings.First(i => i.name == item));
+
+    protected static void Frames(int n = 2) { for (var i = 0; i < n; i++) Engine.Frame(); }
+    protected static string Lamp(Megaphone w) => w.transform.Find("LED").GetComponent<MeshRenderer>().sharedMaterial.name;
+    protected static string Screen(Megaphone w) => w.transform.Find("Display").GetComponent<TMP_Text>().text;
+
+    protected static List<string> Prompts(Megaphone w)
+    {
+        var list = new List<string>();
+        w.GetActionPrompts(list, default);
+        return list;
+    }
+
+    // A walkie's speaker: the squelch source, then the static's.
+    protected static AudioSource[] Speaker(Megaphone w) => Traverse.Create(Radio.Instance).Field("_speakers")
+        .GetValue<Dictionary<Megaphone, Radio.Speaker>>()[w].GetComponentsInChildren<AudioSource>();
+
+    protected static string[] Shots(Megaphone w) => Speaker(w)[0].shots.Select(s => $"{s.clip.name} {s.volumeScale:0.000}").ToArray();
+
+    protected static byte[] Ask(uint walkie, bool on) => MessagePacking.Pack(new PowerMsg { Walkie = walkie, On = on });
+
+    // The last power message sent to a remote player.
+    protected static (uint, bool) Told(Player p)
+    {
+        var r = new NetworkReader(p.connectionToClient.sent.Last());
+        r.ReadUInt();
+        var m = Reader<PowerMsg>.read(r);
+        return (m.Walkie, m.On);
+    }
 }
