@@ -34,7 +34,8 @@ void Run(string step, int frames = 3)
     {
         var prompts = new List<string>();
         w.GetActionPrompts(prompts, default);
-        Console.WriteLine($"   {who}'s walkie: lamp {w.transform.Find("LED").GetComponent<MeshRenderer>().sharedMaterial.name}, " +
+        Console.WriteLine($"   {who}'s walkie: {(prompts.Last().EndsWith("Walkie_PowerOff") ? "on" : "off")}, " +
+            $"lamp {w.transform.Find("LED").GetComponent<MeshRenderer>().sharedMaterial.name}, " +
             $"screen \"{w.transform.Find("Display").GetComponent<TMPro.TMP_Text>().text}\", prompts {string.Join(", ", prompts)}");
     }
     var voice = bob.GetComponent<PlayerVoiceChat>();
