@@ -30,7 +30,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
@@ -77,7 +76,7 @@ namespace BepInEx.Bootstrap
             foreach (var dll in Directory.GetFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories))
                 foreach (var type in Assembly.LoadFrom(dll).GetTypes())
                     if (typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() is { } meta)
-                        found.Add((type, PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Location = dll }));
+                        found.Add((type, PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta }));
             foreach (var (type, info) in found)
             {
                 Console.WriteLine($"[Info   :   BepInEx] Loading [{info.Metadata.Name} {info.Metadata.Version}]");

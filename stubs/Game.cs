@@ -59,21 +59,20 @@ public class Player : NetworkBehaviour
 
 public class PlayerVoiceChat : MonoBehaviour
 {
-    // Host side: the override in force, if any, and its range.
+    // Host side: the override in force, if any.
     public VoiceEffectProfile voiceOverride;
-    public float overrideRange;
 
     // Where this player's voice is heard from.
     public Vector3 Position => transform.position + Vector3.up * 1.6f;
 
-    public void SetVoiceOverride(VoiceEffectProfile profile, bool affectsSelf, float range) => (voiceOverride, overrideRange) = (profile, range);
+    public void SetVoiceOverride(VoiceEffectProfile profile, bool affectsSelf, float range) => voiceOverride = profile;
     public void ClearVoiceOverride() => voiceOverride = null;
 }
 
 public class HeldItem : NetworkBehaviour
 {
-    [SerializeField] private string itemNameKey;
-    [SerializeField] private Sprite icon;
+    private string itemNameKey;
+    private Sprite icon;
     // The hand holding it.
     public Transform Holder;
     public bool IsPocketed;
@@ -88,7 +87,7 @@ public class HeldItem : NetworkBehaviour
 
 public class Megaphone : HeldItem
 {
-    [SerializeField] private VoiceEffectProfile megaphoneEffect;
+    private VoiceEffectProfile megaphoneEffect;
     private bool predictedActive;
     private bool isActive;
 

@@ -11,7 +11,7 @@ namespace Mirror
 
     public static class Channels
     {
-        public const int Reliable = 0, Unreliable = 1;
+        public const int Reliable = 0;
     }
 
     public static class Writer<T> { public static Action<NetworkWriter, T> write; }
@@ -58,7 +58,7 @@ namespace Mirror
 
     public sealed class NetworkIdentity : MonoBehaviour
     {
-        [SerializeField] uint _assetId;
+        uint _assetId;
         public uint assetId { get => _assetId; internal set => _assetId = value; }
         public uint netId { get; internal set; }
         // The connection of the client that owns this object.
