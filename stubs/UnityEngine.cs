@@ -343,6 +343,10 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
+        // Corner 0 to 7: bit 0 picks the x side, bit 1 the y side, bit 2 the z side.
+        internal Vector3 Corner(int i) =>
+            center + new Vector3(extents.x * ((i & 1) * 2 - 1), extents.y * ((i & 2) - 1), extents.z * ((i & 4) / 2 - 1));
+
         public void Encapsulate(Bounds b)
         {
             var (lo, hi) = (Vector3.Min(min, b.min), Vector3.Max(max, b.max));
@@ -399,9 +403,7 @@ namespace UnityEngine
                 var world = new Bounds(transform.position, Vector3.zero);
                 for (var i = 0; i < 8; i++)
                 {
-                    var corner = local.center + new Vector3(
-                        local.extents.x * ((i & 1) * 2 - 1), local.extents.y * ((i & 2) - 1), local.extents.z * ((i & 4) / 2 - 1));
-                    var p = transform.position + transform.rotation * corner;
+                    var p = transform.position + transform.rotation * local.Corner(i);
                     if (i == 0) world = new Bounds(p, Vector3.zero); else world.Encapsulate(new Bounds(p, Vector3.zero));
                 }
                 return world;
@@ -438,8 +440,7 @@ namespace UnityEngine
                 var seen = true;
                 for (var i = 0; i < 8 && seen; i++)
                 {
-                    var p = view * (b.center + new Vector3(b.extents.x * ((i & 1) * 2 - 1), b.extents.y * ((i & 2) - 1),
-                        b.extents.z * ((i & 4) / 2 - 1)) - transform.position);
+                    var p = view * (b.Corner(i) - transform.position);
                     seen = p.z >= nearClipPlane && p.z <= farClipPlane;
                     var (sx, sy) = (p.x * focal / p.z * rt.height / rt.width, p.y * focal / p.z);
                     (x0, x1, y0, y1) = (MathF.Min(x0, sx), MathF.Max(x1, sx), MathF.Min(y0, sy), MathF.Max(y1, sy));

@@ -58,6 +58,20 @@ public abstract class World
     protected static Megaphone Buy(Player p, string item = "Shop_Walkie") =>
         (Megaphone)GameScene.Shop.Buy(p, GameScene.Shop.listings.First(i => i.name == item));
 
+    // Runs a check with the walkie template cleared, so the next hook builds it again; then the kept one is back.
+    protected static void WithoutTemplate(Action check)
+    {
+        var template = Traverse.Create(typeof(WalkiePrefab)).Field("_template");
+        var kept = template.GetValue<GameObject>();
+        template.SetValue(null);
+        try { check(); }
+        finally
+        {
+            template.SetValue(kept);
+            NetworkClient.RegisterPrefab(kept, WalkiePrefab.AssetId);
+        }
+    }
+
     protected static void Frames(int n = 2) { for (var i = 0; i < n; i++) Engine.Frame(); }
     protected static string Lamp(Megaphone w) => w.transform.Find("LED").GetComponent<MeshRenderer>().sharedMaterial.name;
     protected static string Screen(Megaphone w) => w.transform.Find("Display").GetComponent<TMP_Text>().text;

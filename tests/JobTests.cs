@@ -51,16 +51,13 @@ public class JobTests : World
         NetworkServer.SpawnObjects();
         Assert.Same(t, WalkiePrefab.Template);
 
-        var template = Traverse.Create(typeof(WalkiePrefab)).Field("_template");
-        template.SetValue(null);
-        try
+        WithoutTemplate(() =>
         {
             GameScene.Build(withMegaphone: false);
             GameScene.StartHost();
             Assert.Null(WalkiePrefab.Template);
             Assert.Contains("No megaphone in the store catalogs", Host.Log.ToString());
-        }
-        finally { template.SetValue(t); }
+        });
     }
 
     [Fact]

@@ -6,7 +6,6 @@ using BelvaNo;
 using BepInEx;
 using BepInEx.Bootstrap;
 using DordaTor.Shared;
-using HarmonyLib;
 using Mirror;
 using NAudio.Wave;
 using Steamworks;
@@ -117,22 +116,18 @@ public class RuleTests : World
     [Fact]
     public void A_failed_icon_render_is_logged_and_the_walkie_still_registered()
     {
-        var template = Traverse.Create(typeof(WalkiePrefab)).Field("_template");
-        var (kept, root) = (template.GetValue<GameObject>(), Paths.GameRootPath);
-        template.SetValue(null);
+        var root = Paths.GameRootPath;
         Paths.GameRootPath = null;
         try
         {
-            NetworkServer.SpawnObjects();
-            Assert.Contains("Couldn't render the walkie icon", Host.Log.ToString());
-            Assert.Same(WalkiePrefab.Template, NetworkClient.Prefab(WalkiePrefab.AssetId));
+            WithoutTemplate(() =>
+            {
+                NetworkServer.SpawnObjects();
+                Assert.Contains("Couldn't render the walkie icon", Host.Log.ToString());
+                Assert.Same(WalkiePrefab.Template, NetworkClient.Prefab(WalkiePrefab.AssetId));
+            });
         }
-        finally
-        {
-            Paths.GameRootPath = root;
-            template.SetValue(kept);
-            NetworkClient.RegisterPrefab(kept, WalkiePrefab.AssetId);
-        }
+        finally { Paths.GameRootPath = root; }
     }
 
     [Fact]

@@ -15,28 +15,32 @@ internal static class WalkieMesh
     {
         // The body keeps its name and renderer, so the lamp and the icon still find it.
         var body = root.transform.Find("SM_Megaphone");
-        var mesh = new Mesh { name = "Walkie" };
-        var v = new List<Vector3>();
-        var n = new List<Vector3>();
-        var tris = new List<int>();
-        Box(v, n, tris, new Vector3(0f, .08f, 0f), new Vector3(.07f, .16f, .035f));   // the case
-        Box(v, n, tris, new Vector3(-.022f, .2f, 0f), new Vector3(.01f, .08f, .01f));  // the antenna
-        mesh.vertices = v.ToArray();
-        mesh.normals = n.ToArray();
-        mesh.tangents = PaletteMesh.Tangents(n).ToArray();
-        mesh.triangles = tris.ToArray();
-        body.GetComponent<MeshFilter>().sharedMesh = mesh;
+        body.GetComponent<MeshFilter>().sharedMesh = Boxes("Walkie",
+            (new Vector3(0f, .08f, 0f), new Vector3(.07f, .16f, .035f)),     // the case
+            (new Vector3(-.022f, .2f, 0f), new Vector3(.01f, .08f, .01f)));  // the antenna
 
         var led = new GameObject("LED");
         led.transform.SetParent(root.transform, false);
         led.transform.localPosition = new Vector3(.02f, .165f, 0f);
-        var lamp = new Mesh { name = "Walkie LED" };
-        v.Clear(); n.Clear(); tris.Clear();
-        Box(v, n, tris, Vector3.zero, new Vector3(.01f, .01f, .01f));
-        (lamp.vertices, lamp.normals, lamp.triangles) = (v.ToArray(), n.ToArray(), tris.ToArray());
-        lamp.tangents = PaletteMesh.Tangents(n).ToArray();
-        led.AddComponent<MeshFilter>().sharedMesh = lamp;
+        led.AddComponent<MeshFilter>().sharedMesh = Boxes("Walkie LED", (Vector3.zero, new Vector3(.01f, .01f, .01f)));
         led.AddComponent<MeshRenderer>().sharedMaterial = body.GetComponent<MeshRenderer>().sharedMaterial;
+    }
+
+    // A mesh of boxes, each given by its centre and size, with tangents from its normals.
+    private static Mesh Boxes(string name, params (Vector3 center, Vector3 size)[] boxes)
+    {
+        var v = new List<Vector3>();
+        var n = new List<Vector3>();
+        var tris = new List<int>();
+        foreach (var (center, size) in boxes) Box(v, n, tris, center, size);
+        return new Mesh
+        {
+            name = name,
+            vertices = v.ToArray(),
+            normals = n.ToArray(),
+            tangents = PaletteMesh.Tangents(n).ToArray(),
+            triangles = tris.ToArray(),
+        };
     }
 
     // Four corners and two triangles for each of a box's six faces, facing out.
