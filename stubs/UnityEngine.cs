@@ -394,11 +394,13 @@ namespace UnityEngine
         public Rendering.LightProbeUsage lightProbeUsage = Rendering.LightProbeUsage.BlendProbes;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
 
-        // The world box around the mesh's box, turned and moved with the object.
+        // The world box around the mesh's box, turned and moved with the object. As in Unity, a renderer on an
+        // inactive object reports an empty box at the origin.
         public Bounds bounds
         {
             get
             {
+                if (!gameObject.activeInHierarchy) return default;
                 var local = GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
                 var world = new Bounds(transform.position, Vector3.zero);
                 for (var i = 0; i < 8; i++)

@@ -83,6 +83,17 @@ public class JobTests : World
         var px = icon.texture.GetPixels();
         Assert.Equal(0f, px[0].a);
         Assert.Equal(new Color(.9f, .45f, .1f).ToString(), px[side / 2 * side + side / 2].ToString());
+
+        // A hidden part under the model doesn't move or shrink it.
+        var hidden = new GameObject("Hidden Part");
+        hidden.AddComponent<MeshRenderer>();
+        hidden.transform.SetParent(GameScene.Shop.listings.First(i => i.name == "Shop_Megaphone").spawnPrefab.transform.Find("SM_Megaphone"), false);
+        hidden.SetActive(false);
+        WithoutTemplate(() =>
+        {
+            NetworkServer.SpawnObjects();
+            Assert.Equal(side, (int)Traverse.Create(WalkiePrefab.Template.GetComponent<Megaphone>()).Field("icon").GetValue<Sprite>().rect.width);
+        });
     }
 
     [Fact]

@@ -82,7 +82,7 @@ public class RuleTests : World
     [Fact]
     public void A_full_monitor_buffer_drops_its_oldest_samples()
     {
-        var block = Monitored(48000, 48100, i => i * 1e-5f);
+        var block = Monitored(48000, 19300, i => i * 1e-5f);
         Assert.Equal(.001f, block[0], 5);
     }
 

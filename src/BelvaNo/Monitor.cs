@@ -13,7 +13,7 @@ namespace BelvaNo
         private const float MaxBuffer = .4f;
         private readonly object _lock = new();
         /// <summary>
-        /// Starts at one second at 48000 Hz. It is only ever grown, never shrunk.
+        /// Starts at one second at 48000 Hz. The first capture sizes it to MaxBuffer seconds at the mic's rate.
         /// </summary>
         private float[] _ring = new float[48000];
         private int _read, _count, _micRate = 48000, _outRate;
@@ -80,7 +80,7 @@ namespace BelvaNo
                 // Capacity is MaxBuffer seconds of mic audio, at least 1024 samples. At 48000 Hz
                 // that is 19200 samples.
                 var size = Mathf.Max(1024, (int)(_micRate * MaxBuffer));
-                if (_ring.Length < size) { _ring = new float[size]; _read = _count = 0; }
+                if (_ring.Length != size) { _ring = new float[size]; _read = _count = 0; }
                 // Keeps only the first channel of each frame.
                 for (var i = buffer.Offset; i + channels <= buffer.Offset + buffer.Count; i += channels)
                 {

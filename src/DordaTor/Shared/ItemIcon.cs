@@ -87,10 +87,10 @@ namespace DordaTor.Shared
                 {
                     try
                     {
-                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(pngPath));
+                        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(pngPath)));
                         System.IO.File.WriteAllBytes(pngPath, final.EncodeToPNG());
                     }
-                    catch (System.IO.IOException) { }
+                    catch (System.Exception e) when (e is System.IO.IOException || e is System.UnauthorizedAccessException) { }
                 }
                 return Sprite.Create(final, new Rect(0, 0, final.width, final.height), new Vector2(0.5f, 0.5f), 100f);
             }
@@ -113,12 +113,13 @@ namespace DordaTor.Shared
             foreach (var c in copy.GetComponentsInChildren<Collider>(true)) c.enabled = false;
             var renderers = copy.GetComponentsInChildren<Renderer>(true);
             // Starts as an empty box at the copy's position and is replaced by the first enabled
-            // renderer, so the root position doesn't stretch the bounds. With no enabled renderer
-            // it stays empty.
+            // renderer on an active object, so the root position doesn't stretch the bounds. With
+            // no such renderer it stays empty. An inactive object's renderer reports an empty box at
+            // the world origin, so it is skipped too.
             var bounds = new Bounds(copy.transform.position, Vector3.zero);
             foreach (var r in renderers)
             {
-                if (!r.enabled) continue;
+                if (!r.enabled || !r.gameObject.activeInHierarchy) continue;
                 // Keeps probe lighting and shadows out of the shot.
                 r.lightProbeUsage = LightProbeUsage.Off;
                 r.shadowCastingMode = ShadowCastingMode.Off;
@@ -163,8 +164,8 @@ namespace DordaTor.Shared
                     y1 = Mathf.Max(y1, y);
                 }
             }
-            // Nothing rose above the 0.02 alpha threshold, so the uncropped texture comes back.
-            if (x1 < 0) return full;
+            // Nothing rose above the 0.02 alpha threshold, so the uncropped texture comes back, applied.
+            if (x1 < 0) { full.Apply(); return full; }
 
             x0 = Mathf.Max(0, x0 - pad); y0 = Mathf.Max(0, y0 - pad);
             x1 = Mathf.Min(size - 1, x1 + pad); y1 = Mathf.Min(size - 1, y1 + pad);
