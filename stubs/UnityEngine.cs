@@ -402,12 +402,9 @@ namespace UnityEngine
             {
                 if (!gameObject.activeInHierarchy) return default;
                 var local = GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
-                var world = new Bounds(transform.position, Vector3.zero);
-                for (var i = 0; i < 8; i++)
-                {
-                    var p = transform.position + transform.rotation * local.Corner(i);
-                    if (i == 0) world = new Bounds(p, Vector3.zero); else world.Encapsulate(new Bounds(p, Vector3.zero));
-                }
+                Bounds Corner(int i) => new(transform.position + transform.rotation * local.Corner(i), Vector3.zero);
+                var world = Corner(0);
+                for (var i = 1; i < 8; i++) world.Encapsulate(Corner(i));
                 return world;
             }
         }
