@@ -62,20 +62,20 @@ namespace DordaTor.Shared
                 // the view.
                 lightObj.transform.rotation = Quaternion.Euler(s.lightPitch, s.yaw + s.lightYaw, 0f);
 
-                var alphaShot = Shoot(cam, rt, Color.black);
+                var blackShot = Shoot(cam, rt, Color.black);
                 var whiteShot = Shoot(cam, rt, Color.white);
                 var tex = new Texture2D(s.size, s.size, TextureFormat.RGBA32, false);
-                var px = new Color[alphaShot.Length];
+                var px = new Color[blackShot.Length];
                 for (var i = 0; i < px.Length; i++)
                 {
-                    var shot = alphaShot[i];
-                    var clear = whiteShot[i];
+                    var black = blackShot[i];
+                    var white = whiteShot[i];
                     // A pixel reading 0.25 over black and 0.75 over white gets alpha 1 − 0.5 = 0.5
                     // and colour 0.25 / 0.5 = 0.5. An opaque pixel reads the same on both and gets
                     // alpha 1.
-                    var alpha = Mathf.Clamp01(1f - ((clear.r - shot.r) + (clear.g - shot.g) + (clear.b - shot.b)) / 3f);
+                    var alpha = Mathf.Clamp01(1f - ((white.r - black.r) + (white.g - black.g) + (white.b - black.b)) / 3f);
                     // Near-zero alpha becomes fully clear rather than being divided by.
-                    px[i] = alpha > 0.004f ? new Color(shot.r / alpha, shot.g / alpha, shot.b / alpha, alpha) : Color.clear;
+                    px[i] = alpha > 0.004f ? new Color(black.r / alpha, black.g / alpha, black.b / alpha, alpha) : Color.clear;
                 }
                 tex.SetPixels(px);
                 var final = Crop(tex, px, s.size, pad: 8, s.square, s.margin);
