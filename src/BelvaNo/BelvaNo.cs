@@ -38,7 +38,7 @@ static class VoicePositionPatch
 
 internal sealed class Radio : MonoBehaviour
 {
-    private const float Range = 22f;
+    internal const float Range = 22f;
 
     internal static Radio Instance;
 

@@ -35,15 +35,14 @@ namespace BelvaNo
 
             var rate = AudioSettings.outputSampleRate;
             // Loops one second of samples that are all 1.0.
-            var clip = AudioClip.Create("Walkie Monitor Carrier", rate, 1, rate, false, (float[] data) => { for (int i = 0; i < data.Length; i++) data[i] = 1f; });
-            src.clip = clip;
+            src.clip = AudioClip.Create("Walkie Monitor Carrier", rate, 1, rate, false, (float[] data) => { for (int i = 0; i < data.Length; i++) data[i] = 1f; });
             src.loop = true;
             src.outputAudioMixerGroup = group;
             src.spatialBlend = 1f;
             // The voice fades linearly from full at 1 m to silent at 22 m.
             src.rolloffMode = AudioRolloffMode.Linear;
             src.minDistance = 1f;
-            src.maxDistance = 22f;
+            src.maxDistance = Radio.Range;
 
             mon._source = src;
             mon._outRate = rate;
