@@ -275,7 +275,7 @@ internal sealed class Radio : MonoBehaviour
                  .OrderBy(r => (Spot(r) - ear).sqrMagnitude).FirstOrDefault();
         // Created once; Follow gets null while you aren't keyed or no walkie qualifies.
         _monitor ??= Monitor.Create(SfxGroup());
-        _monitor.Follow(heardByMe != null ? Spot(heardByMe) : (Vector3?)null);
+        _monitor.Follow(heardByMe != null ? Spot(heardByMe) : null);
     }
 
     /// <summary>
