@@ -183,10 +183,8 @@ namespace Mirror
 
         public static GameObject Prefab(uint assetId) => prefabs.GetValueOrDefault(assetId);
 
-        // Finds the scene's networked objects, ready for spawning.
-        public static void PrepareToSpawnSceneObjects() =>
-            spawnableObjects = Resources.FindObjectsOfTypeAll<NetworkIdentity>().Where(ni => ni.gameObject.activeInHierarchy).ToList();
-        static List<NetworkIdentity> spawnableObjects;
+        // The host client spawns nothing from the scene here, so there is nothing to prepare; the plug-in hooks it.
+        public static void PrepareToSpawnSceneObjects() { }
 
         internal static void Handle(byte[] bytes)
         {
